@@ -175,7 +175,7 @@ public partial class PlayerSideView : Node3D
         if (Input.IsActionPressed("GrabCamera"))
         {
             // Dont grab the camera if they are over a menu
-            if(IsMouseOverUI())
+            if(!IsMouseOverUI())
             {
                 _panning = true; // Grab the mouse only if they are clicking on the main game area
             }

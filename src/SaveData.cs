@@ -2,7 +2,7 @@ using Godot;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net.Sockets;
-using MQTTnet.Samples.Client.mqttTracker;
+using static MQTTnet.Samples.Client.mqttTracker;
 using System.Collections.Generic;
 using System.Linq;
 

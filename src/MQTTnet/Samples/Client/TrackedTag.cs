@@ -11,7 +11,7 @@ namespace MQTTnet.Samples.Client
     /// Per-tag sample history that is rendered a fixed delay behind real time so a curve can run
     /// between known samples.
     /// </summary>
-    public class TrackedTag
+    public partial class TrackedTag
     {
         public string Name { get; set; }
 
@@ -36,6 +36,12 @@ namespace MQTTnet.Samples.Client
             _samples.Add((position, timestampUtc));
             TargetPosition = position;
             LastMessageTimeUtc = timestampUtc;
+
+            // The old latest becomes Previous. Only the first sample seeds SmoothedPosition.
+            Previous = Latest;
+            Latest = new TagSample { Position = position, PublishTime = timestampUtc };
+            if (Previous == null)
+                SmoothedPosition = position;
 
             // Keeps at most 20 samples, dropping the oldest; samples are assumed to arrive in time
             // order.

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Text.Json;
 
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Packets;
 
 
@@ -110,7 +109,7 @@ using MQTTnet.Packets;
                 _tags = new Dictionary<string, TrackedTag>();
             }
 
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _mqttClient = factory.CreateMqttClient();
             _mqttClient.ApplicationMessageReceivedAsync += OnMessageReceived;
 
@@ -159,9 +158,8 @@ using MQTTnet.Packets;
         /// </summary>
         private Task OnMessageReceived(MqttApplicationMessageReceivedEventArgs e)
         {
-            // Decodes only the segment's slice of the backing array; a null array decodes as an
-            // empty string.
-            string raw = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment.Array ?? Array.Empty<byte>(), e.ApplicationMessage.PayloadSegment.Offset, e.ApplicationMessage.PayloadSegment.Count);
+            // Decodes the whole payload sequence; an empty payload decodes as an empty string.
+            string raw = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
             // A parsable "timestamp" user property sets the sample time, otherwise receive time is
             // used.
             DateTime timestamp = e.ApplicationMessage?.UserProperties is { } props
