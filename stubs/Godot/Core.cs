@@ -115,7 +115,6 @@ namespace Godot
         public Node GetParent() => _parent;
         public List<Node> GetChildren() => new(_children);
         public SceneTree GetTree() => _tree;
-        public bool IsInsideTree() => _tree != null;
         public void AddToGroup(string group) => _groups.Add(group);
         public bool IsInGroup(string group) => _groups.Contains(group);
 

@@ -30,6 +30,9 @@ namespace Host
                 }
                 tree.Frame(FrameSeconds);
             }
+            // Quitting takes the scene out of the tree, so _ExitTree closes the MQTT client.
+            foreach (Node node in tree.Root.GetChildren())
+                tree.Root.RemoveChild(node);
         }
 
         /// <summary>Carries out one typed command; the caller runs the frame after it.</summary>
