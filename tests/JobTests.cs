@@ -201,13 +201,13 @@ namespace Tests
             Do("press ThreeDViewBtn", "key GrabCamera down", "press LockView");
             PlayerView view = Get<PlayerView>("3DCam");
             Vector3 start = view.Position;
-            Do("motion 100 0", "key Forward down");
+            Do("motion 100 0", "wheel up", "key Forward down");
             Assert.Equal(-0.3f, view.Rotation.Y, 4);
             Assert.Equal(Input.MouseModeEnum.Captured, Input.MouseMode);
             Frame(59);
             Do("key Forward up", "key GrabCamera up");
-            // One second forward at half of 10 units a second, facing yaw -0.3.
-            Assert.Equal(5f, view.Position.DistanceTo(start), 1);
+            // One second forward at 10 units a second times the speed factor, 0.5 plus one ZoomIn step.
+            Assert.Equal(10 * (0.5f + 5f / 60), view.Position.DistanceTo(start), 3);
             Assert.True(view.Position.X > start.X && view.Position.Z < start.Z);
             Frame();
             CamData saved = Saved.GetCamData("3DCam");
