@@ -77,7 +77,20 @@ namespace Godot
         {
             if (_connections.TryGetValue(signal, out List<Callable> list))
                 foreach (Callable callable in list.ToArray())
-                    callable.Call(args);
+                    Guard(() => callable.Call(args));
+        }
+
+        /// <summary>As in the engine, an exception that escapes a script's callback is printed as an error and the engine goes on.</summary>
+        internal static void Guard(Action callback)
+        {
+            try
+            {
+                callback();
+            }
+            catch (Exception e)
+            {
+                GD.PrintErr(e);
+            }
         }
 
         /// <summary>Thread-safe: the call runs on the main loop after the frame's processing.</summary>
@@ -193,7 +206,7 @@ namespace Godot
             if (!_isReady)
             {
                 _isReady = true;
-                _Ready();
+                Guard(_Ready);
             }
         }
 
@@ -201,7 +214,7 @@ namespace Godot
         {
             foreach (Node child in _children)
                 child.Exit();
-            _ExitTree();
+            Guard(_ExitTree);
             _tree = null;
         }
     }
@@ -250,11 +263,11 @@ namespace Godot
         {
             foreach (InputEvent @event in Input.TakeEvents())
                 foreach (Node node in Nodes())
-                    node._Input(@event);
+                    GodotObject.Guard(() => node._Input(@event));
             foreach (Node node in Nodes())
-                node._Process(delta);
+                GodotObject.Guard(() => node._Process(delta));
             while (Deferred.TryDequeue(out Action action))
-                action();
+                GodotObject.Guard(action);
             foreach (Node node in _toFree)
                 node.GetParent()?.RemoveChild(node);
             _toFree.Clear();
