@@ -80,9 +80,10 @@ public partial class PlayerSideView : Node3D
         else if (@event is InputEventScreenDrag drag)
         {
             _touchPoints[drag.Index] = drag.Position;
-            // Each drag refreshes the timestamp, so a finger that keeps moving is never treated as
-            // stale.
-            _touchTimestamps[drag.Index] = Time.GetTicksMsec() / 1000.0;
+            // Each drag refreshes every finger's timestamp: a finger held still in a pinch sends no
+            // drag events but is still down, so only fingers that all stop moving become stale.
+            foreach (int index in _touchPoints.Keys)
+                _touchTimestamps[index] = Time.GetTicksMsec() / 1000.0;
 
             // Pinch zoom
             if (_touchPoints.Count == 2)

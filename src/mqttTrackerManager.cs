@@ -181,6 +181,9 @@ public partial class mqttTrackerManager : Node3D
 		foreach (TrackerData data in _markers.Values)
 		{
 			data.trackerNode.QueueFree();
+			// Trail segments are children of this manager, not of the marker, so they are freed here.
+			foreach (Node3D trail in data.trailMeshes)
+				trail.QueueFree();
 		}
 		// The tracker is cleared too, otherwise the next frame would respawn every marker from its
 		// tags.

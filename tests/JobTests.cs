@@ -138,6 +138,7 @@ namespace Tests
             Start();
             Connect();
             Sample("A", 1, 2, 3);
+            Sample("A", 2, 2, 3);
             Do("press TrackerManagerBtn", "press trackerClearBtn");
             Assert.Empty(Tracker.GetAllTags());
             Assert.Empty(Manager.GetChildren());
@@ -230,7 +231,7 @@ namespace Tests
 
             Do("wheel up");
             Assert.Equal(13f, camera.Size);
-            Do("touch 0 100 100 down", "touch 1 200 100 down", "drag 1 300 100 100 0", "drag 1 400 100 100 0");
+            Do("touch 0 100 100 down", "touch 1 200 100 down", "drag 1 300 100 100 0", "wait 0.2", "drag 1 350 100 50 0", "wait 0.2", "drag 1 400 100 50 0");
             Assert.Equal(13f * 200 / 300, camera.Size, 4);
 
             Do("hover none", "key GrabCamera up");

@@ -29,6 +29,7 @@ namespace Host
                 screen.AppendLine($"marker {marker.Key} position {node.Position} label \"{node.GetNode<Label3D>("Label3D").Text}\" " +
                     $"color {color} scale {mesh.Scale.X:0.###} trail {marker.Value.trailMeshes.Count}");
             }
+            screen.AppendLine($"trail segments drawn {manager.GetChildren().Count(n => n is markerTrailSegement)}");
             return screen.ToString();
         }
 
