@@ -102,7 +102,7 @@ public partial class PlayerSideView : Node3D
                     float zoomFactor = currentDistance / _lastPinchDistance;
 
                     // Change orthographic camera Size to zoom in/out
-                    _camera.Size = Mathf.Clamp(_camera.Size / zoomFactor, 1f, 20f);
+                    _camera.Size = Mathf.Clamp(_camera.Size / zoomFactor, _minZoom, _maxZoom);
                 }
 
                 // Remember the current distance between the two fingers for the next drag
