@@ -46,9 +46,9 @@ public partial class MqttMarker : Node3D
 		_camera = GetViewport().GetCamera3D();
 		if(_camera == null) return;
 		
-		float newScale = GetPixelsPerUnit();
+		float pixelsPerUnit = GetPixelsPerUnit();
 		// Dividing pixels by pixels per unit turns the wanted on-screen size into world units.
-		float scaleParam = DesiredScreenSize / newScale;
+		float scaleParam = DesiredScreenSize / pixelsPerUnit;
 
 		_meshInstance.Scale = Vector3.One * scaleParam;
 		label.Scale = Vector3.One * DesiredLabelSize * scaleParam;
